@@ -1,0 +1,8 @@
+namespace PowerTools.Enums
+{
+    enum UpdateTypes
+    {
+        Application,
+        FreeSpeakII
+    }
+}
