@@ -68,7 +68,7 @@ namespace KeygenAPI
         {
             // Create the client
             RestClient client = new RestClient(
-                new RestClientOptions($"https://api.keygen.sh/v1/accounts/{KEYGEN_ACCOUNT_ID}")
+                new RestClientOptions($"{System.Environment.GetEnvironmentVariable("KEYGEN_URL") ?? "https://api.keygen.sh"}/v1/accounts/{KEYGEN_ACCOUNT_ID}")
                 {
                     ThrowOnAnyError = true,
                     Timeout = TimeSpan.FromSeconds(10),
