@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using WirelessUSB.Enums;
+using WirelessUSB.Providers;
 
 namespace WirelessUSB
 {
@@ -117,9 +118,8 @@ namespace WirelessUSB
             process.EnableRaisingEvents = true;
             process.StartInfo.CreateNoWindow = true;
 
-            var currentDirectoryPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            process.StartInfo.WorkingDirectory = currentDirectoryPath + "\\Beltpack Tools\\";
-            process.StartInfo.FileName = process.StartInfo.WorkingDirectory + "x64_1_17_0_0.exe";
+            process.StartInfo.WorkingDirectory = GetDirectories.BeltpackTools();
+            process.StartInfo.FileName = Path.Combine(process.StartInfo.WorkingDirectory, "x64_1_17_0_0.exe");
 
             process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
             // The port number becomes the COM name, e.g. 5 gives COM5.

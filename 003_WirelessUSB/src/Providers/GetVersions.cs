@@ -33,10 +33,7 @@ namespace WirelessUSB.Providers
         internal static Version ParseVersion(string file)
         {
             // drop any directory part of the path
-            if (file.Contains("\\"))
-            {
-                file = file.Substring(file.LastIndexOf("\\") + 1);
-            }
+            file = Path.GetFileName(file);
 
             if (!Version.TryParse(file, out var version))
             {
