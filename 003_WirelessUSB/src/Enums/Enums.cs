@@ -15,5 +15,5 @@ namespace WirelessUSB.Enums {
   /// <summary>
   /// Outcome after an update telling the caller what must happen before the device is usable.
   /// </summary>
-  public enum NextStep { NoneRequired, RebootRequired, FWUpgradeRequired, BTUpgradeRequired, BTEnableRequired, LicenseRequired }
+  public enum NextStep { NoneRequired, RebootRequired, FWUpgradeRequired, BTUpgradeRequired, BTEnableRequired, LicenseRequired, AddAdditionalDataToFirmware }
 }
