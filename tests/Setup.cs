@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
@@ -7,7 +8,7 @@ namespace Tests
 {
     /// <summary>
     /// Starts the refusing licence-server stand-in once, on a free loopback port, and points the
-    /// client at it before any test runs.
+    /// client at it before any test runs. The known licences are kept in a folder of the tests' own.
     /// </summary>
     internal static class Setup
     {
@@ -21,6 +22,7 @@ namespace Tests
 
             KeygenServer.Program.Start($"http://127.0.0.1:{port}/");
             Environment.SetEnvironmentVariable("KEYGEN_URL", $"http://127.0.0.1:{port}");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("powertools").FullName);
         }
     }
 }
