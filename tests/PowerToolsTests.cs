@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using PowerTools;
 using PowerTools.Providers;
 using WirelessUSB;
@@ -52,18 +54,18 @@ namespace Tests
         }
 
         [Fact]
-        public void BluetoothPage_LicenceRefused_StaysLicenseRequired()
+        public async Task BluetoothPage_LicenceRefused_StaysLicenseRequired()
         {
             Licenses.AddLicense("KEY-1");
             var port = Beltpack.Attach(31, Beltpack.Bluetooth.Replace("state=2", "state=4"));
             var manager = new ConnectionManager(new LicenseHandler());
-            var traces = new System.Collections.Generic.List<string>();
+            var traces = new List<string>();
             manager.UpdatedTrace += (s, t) => traces.Add(t.Trace);
             manager.CheckPort(port);
 
             var row = Assert.Single(manager.ConnectedBeltpacks);
             Assert.Equal(NextStep.LicenseRequired, row.NextStep);
-            manager.PerformUpgrade(row.NextStep, row.BPSerialPort, row.ProcessCommunication).Wait();
+            await manager.PerformUpgrade(row.NextStep, row.BPSerialPort, row.ProcessCommunication);
 
             Assert.Equal(NextStep.LicenseRequired, Assert.Single(manager.ConnectedBeltpacks).NextStep);
             Assert.Contains("License is not valid", traces);
