@@ -33,11 +33,6 @@ namespace ModernWpf
         {
             ((UIElement)element).AddHandler(ActualThemeChangedEvent, handler);
         }
-
-        public static void RemoveActualThemeChangedHandler(DependencyObject element, RoutedEventHandler handler)
-        {
-            ((UIElement)element).RemoveHandler(ActualThemeChangedEvent, handler);
-        }
     }
 
     public class ThemeResources : ResourceDictionary
@@ -92,11 +87,6 @@ namespace ModernWpf.Controls
     {
         public static readonly DependencyProperty PlaceholderTextProperty = DependencyProperty.RegisterAttached(
             "PlaceholderText", typeof(string), typeof(ControlHelper));
-
-        public static string GetPlaceholderText(DependencyObject element)
-        {
-            return (string)element.GetValue(PlaceholderTextProperty);
-        }
 
         public static void SetPlaceholderText(DependencyObject element, string value)
         {
