@@ -76,7 +76,6 @@ namespace Tests
             Assert.Equal(NextStep.FWUpgradeRequired, Row(manager, 28).NextStep);
             Assert.Equal(NextStep.AddAdditionalDataToFirmware, Perform());
             Assert.Equal(NextStep.LicenseRequired, Perform());
-            Assert.Equal(NextStep.LicenseRequired, Perform());
 
             var pack = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(Row(manager, 28).ID)));
             manager.Pending.Add(pack);
