@@ -54,6 +54,12 @@ namespace Tests
         }
 
         [Fact]
+        public void ParseVersion_UnreadableNumber_IsZero()
+        {
+            Assert.Equal(new System.Version(0, 0), VersionChecker.ParseVersion(@"C:\updates\latest"));
+        }
+
+        [Fact]
         public async Task BluetoothPage_LicenceRefused_StaysLicenseRequired()
         {
             Licenses.AddLicense("KEY-1");

@@ -85,12 +85,22 @@ namespace Tests
             Assert.True(connection.UpdateFirmware(image, port));
             Assert.Equal(" 2.10", new ProcessCommunication().GetBPVersion(port));
             Assert.False(connection.UpdateFirmware(image, port));
+            Assert.False(connection.UpdateFirmware(image + ".missing", port));
         }
 
         [Fact]
-        public void GetVersion_GivesNewestImage()
+        public void GetVersion_GivesNewestImage_SkippingUnreadableNames()
         {
-            Assert.Equal(new System.Version(2, 10), GetVersions.GetVersion());
+            var unreadable = Path.Combine(GetDirectories.BeltpackTools(), "FSII_BP_1_9_Release_3.fws");
+            File.WriteAllText(unreadable, "");
+            try
+            {
+                Assert.Equal(new System.Version(2, 10), GetVersions.GetVersion());
+            }
+            finally
+            {
+                File.Delete(unreadable);
+            }
         }
     }
 }

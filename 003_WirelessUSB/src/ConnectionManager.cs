@@ -28,6 +28,7 @@ namespace WirelessUSB
         /// </summary>
         private readonly SynchronizationContext context = SynchronizationContext.Current;
         private string licenseID;
+        private volatile bool stopped;
 
         public ConnectionManager(ILicenseHandler licenseHandler)
         {
@@ -59,14 +60,14 @@ namespace WirelessUSB
 
         /// <summary>
         /// Watches the serial ports in the background: a new COM port is checked once, and the row
-        /// of a port that has gone is removed.
+        /// of a port that has gone is removed, until Stop is called.
         /// </summary>
         public void RunAutomatically()
         {
             Task.Run(() =>
             {
                 var seen = new List<string>();
-                while (true)
+                while (!stopped)
                 {
                     var ports = SerialPort.GetPortNames().Where(p => Regex.IsMatch(p, @"^COM\d+$")).ToList();
                     foreach (var gone in seen.Except(ports).ToList())
@@ -82,6 +83,11 @@ namespace WirelessUSB
                     Thread.Sleep(2000);
                 }
             });
+        }
+
+        public void Stop()
+        {
+            stopped = true;
         }
 
         /// <summary>

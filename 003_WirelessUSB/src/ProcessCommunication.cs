@@ -114,7 +114,7 @@ namespace WirelessUSB
             ProcessComplete = false;
             output = string.Empty;
 
-            var process = new Process();
+            using var process = new Process();
             process.EnableRaisingEvents = true;
             process.StartInfo.CreateNoWindow = true;
 
@@ -145,7 +145,7 @@ namespace WirelessUSB
                     // output or the trace.
                     if (!string.IsNullOrEmpty(outputLine))
                     {
-                        output += outputLine.Replace("\r\n", Environment.NewLine);
+                        output += outputLine + Environment.NewLine;
                         Console.WriteLine(outputLine);
 
                         OnUpdatedTrace(new TraceInformation(outputLine, comPort));

@@ -125,8 +125,8 @@ namespace WirelessUSB
         }
 
         /// <summary>
-        /// No-device fails only an update already under way. No-files-found leaves the status
-        /// unchanged. Unknown resets it, which keeps the update wait loop running.
+        /// No-device fails only an update already under way. No-files-found fails it. Unknown
+        /// resets it, which keeps the update wait loop running.
         /// </summary>
         private void _comInteropObject_GfaFwsEvtStatus(uint deviceNr, GfAngelFwsDeviceStatusType status)
         {
@@ -140,6 +140,7 @@ namespace WirelessUSB
                         _wirelessUpdateStatus = WirelessUpdateStatus.Failed;
                     break;
                 case GfAngelFwsDeviceStatusType.GAFSDS_NO_FILES_FOUND:
+                    _wirelessUpdateStatus = WirelessUpdateStatus.Failed;
                     break;
                 case GfAngelFwsDeviceStatusType.GAFSDS_UP_TO_DATE:
                     _wirelessUpdateStatus = WirelessUpdateStatus.UpToDate;
@@ -185,6 +186,7 @@ namespace WirelessUSB
                 object linkDate;
 
                 _comInteropObject.GfaPpGeneralGetLinkdate(out linkDate);
+                Disconnect();
                 if (linkDate is byte[])
                 {
                     return linkDate as byte[];
@@ -244,6 +246,10 @@ namespace WirelessUSB
             {
 
             }
+            finally
+            {
+                Dispose();
+            }
 
             return -1L;
         }
@@ -257,50 +263,57 @@ namespace WirelessUSB
 
             if (ConnectToBeltpack(comPort))
             {
-                var subscriptionData = new List<byte>();
-                if (!string.IsNullOrEmpty(systemIdentifier) && systemIdentifier.Length == 3)
+                try
                 {
-                    // we split out the passed system identifier into 2 bytes
-                    // i.e 123 becomes 0x12 and 0x03
+                    var subscriptionData = new List<byte>();
+                    if (!string.IsNullOrEmpty(systemIdentifier) && systemIdentifier.Length == 3)
+                    {
+                        // we split out the passed system identifier into 2 bytes
+                        // i.e 123 becomes 0x12 and 0x03
 
-                    string firstByteString = systemIdentifier.Substring(0, 2);
-                    string secondByteString = systemIdentifier.Substring(2, 1);
+                        string firstByteString = systemIdentifier.Substring(0, 2);
+                        string secondByteString = systemIdentifier.Substring(2, 1);
 
-                    // convert the hex string to byte
-                    var firstByte = byte.Parse(firstByteString, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
-                    // A non-hex character makes byte.Parse throw.
-                    var secondByte = byte.Parse(secondByteString, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                        // convert the hex string to byte
+                        var firstByte = byte.Parse(firstByteString, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                        // A non-hex character makes byte.Parse throw.
+                        var secondByte = byte.Parse(secondByteString, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
 
-                    // set the other bytes which are not needed
-                    var zeroByte = (byte)0;
-                    var subscriptionId = (byte)18;
-                    var fillerByte = (byte)123;
+                        // set the other bytes which are not needed
+                        var zeroByte = (byte)0;
+                        var subscriptionId = (byte)18;
+                        var fillerByte = (byte)123;
 
-                    // format the custom system id from the 3 character code
-                    // The upper 4 bits will always be '0x9', followed by the 12 bits of the system identifier
+                        // format the custom system id from the 3 character code
+                        // The upper 4 bits will always be '0x9', followed by the 12 bits of the system identifier
 
-                    // For instance 123 will result in a custom system id: 0x9123
+                        // For instance 123 will result in a custom system id: 0x9123
 
-                    var firstCustomIdByte = (byte)(0x90 | (firstByte >> 4));
-                    // The byte cast drops the nibble already placed in the first byte, e.g. ABC
-                    // gives 0x9A and 0xBC.
-                    var secondCustomIdByte = (byte)((firstByte << 4) | secondByte);
+                        var firstCustomIdByte = (byte)(0x90 | (firstByte >> 4));
+                        // The byte cast drops the nibble already placed in the first byte, e.g. ABC
+                        // gives 0x9A and 0xBC.
+                        var secondCustomIdByte = (byte)((firstByte << 4) | secondByte);
 
-                    // The payload is always five bytes: the two fixed bytes, the two custom-ID
-                    // bytes, then zero.
-                    subscriptionData.Add(subscriptionId);
-                    subscriptionData.Add(fillerByte);
+                        // The payload is always five bytes: the two fixed bytes, the two custom-ID
+                        // bytes, then zero.
+                        subscriptionData.Add(subscriptionId);
+                        subscriptionData.Add(fillerByte);
 
-                    subscriptionData.Add(firstCustomIdByte);
-                    subscriptionData.Add(secondCustomIdByte);
-                    subscriptionData.Add(zeroByte);
+                        subscriptionData.Add(firstCustomIdByte);
+                        subscriptionData.Add(secondCustomIdByte);
+                        subscriptionData.Add(zeroByte);
 
-                    var reserved = (byte)32;
+                        var reserved = (byte)32;
 
-                    _comInteropObject.GfaPpMacSetSubscriptionData(
-                        subscriptionData.ToArray(),
-                        reserved,
-                        systemName);
+                        _comInteropObject.GfaPpMacSetSubscriptionData(
+                            subscriptionData.ToArray(),
+                            reserved,
+                            systemName);
+                    }
+                }
+                finally
+                {
+                    Disconnect();
                 }
             }
         }
@@ -416,11 +429,14 @@ namespace WirelessUSB
                     _comInteropObject.GfaFwsCmdAddPath(filename);
                     _comInteropObject.GfaFwsCmdEnable(1);
 
-                    // Waits until a callback sets Complete, Failed or UpToDate. Only Complete
-                    // counts as success.
+                    // Waits until a callback sets Complete, Failed or UpToDate, and fails when the
+                    // status stays Unknown for 30 seconds. Only Complete counts as success.
+                    var unanswered = 0;
                     while (_wirelessUpdateStatus == WirelessUpdateStatus.Unknown || _wirelessUpdateStatus == WirelessUpdateStatus.Updating)
                     {
                         Thread.Sleep(500);
+                        if (_wirelessUpdateStatus == WirelessUpdateStatus.Unknown && ++unanswered == 60)
+                            _wirelessUpdateStatus = WirelessUpdateStatus.Failed;
                     }
 
                     _comInteropObject.GfaFwsCmdRemovePath(filename);

@@ -90,7 +90,7 @@ namespace GfAngelLib
 
             if (!File.Exists(firmwarePath))
             {
-                GfaFwsEvtStatus?.Invoke(0, GfAngelFwsDeviceStatusType.GAFSDS_NO_FILES_MATCHING);
+                GfaFwsEvtStatus?.Invoke(0, GfAngelFwsDeviceStatusType.GAFSDS_NO_FILES_FOUND);
                 return;
             }
 

@@ -33,6 +33,13 @@ namespace PowerTools.Pages
             manager.UpdatedTrace += Manager_UpdatedTrace;
             dataGrid.ItemsSource = manager.ConnectedBeltpacks;
         }
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            // Each load starts its own manager, so the one started here ends with the page.
+            manager!.Stop();
+            manager.ConnectedBeltpacks.CollectionChanged -= ConnectedBeltpacks_CollectionChanged;
+            manager.UpdatedTrace -= Manager_UpdatedTrace;
+        }
         private void Manager_UpdatedTrace(object? sender, WirelessUSB.TraceInformation newTrace)
         {
             Logger.Dispatcher.Invoke(() =>

@@ -43,7 +43,8 @@ namespace PowerTools.Providers
                                     var fsII_FileLocation = Path.Combine(GetDirectories.BeltpackTools(), "FSII_BP_1_9_Release_" + version.ToString().Replace(".", "_") + ".fws");
                                     client.DownloadFile(location, fsII_FileLocation);
                                     var oldVersionFile = Path.Combine(GetDirectories.BeltpackTools(), "FSII_BP_1_9_Release_" + latestVersion.ToString().Replace(".", "_"));
-                                    File.Move(oldVersionFile+".fws", oldVersionFile + ".old");
+                                    if (File.Exists(oldVersionFile + ".fws"))
+                                        File.Move(oldVersionFile+".fws", oldVersionFile + ".old");
                                     sb.AppendLine($"FreeSpeak II update {version} (up from {latestVersion}) downloaded to {fsII_FileLocation}");
                                 }
                                 catch (System.Exception)
@@ -67,7 +68,7 @@ namespace PowerTools.Providers
             }
             if (!Version.TryParse(file, out Version? foundVersion))
             {
-                foundVersion = new Version("0");
+                foundVersion = new Version("0.0");
             }
             return foundVersion;
         }

@@ -37,7 +37,7 @@ namespace WirelessUSB.Providers
 
             if (!Version.TryParse(file, out var version))
             {
-                return new Version("0");
+                return new Version("0.0");
             }
 
             return version;
