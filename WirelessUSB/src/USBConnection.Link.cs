@@ -12,7 +12,7 @@ namespace WirelessUSB
         {
             _comInteropObject = new GfAngelCom();
             _comInteropObject.GfaFwsEvtStatus += _comInteropObject_GfaFwsEvtStatus;
-            _comInteropObject.GfaFwsEvtStatus += _comInteropObject_GfaFwsEvtStatus1;
+            _comInteropObject.GfaFwsEvtStatus += _comInteropObject_GfaFwsEvtStatusTrace;
             _comInteropObject.GfaTrace += _comInteropObject_GfaTrace;
             _comInteropObject.GfaPpMacEvtId += _comInteropObject_GfaPpMacEvtId;
             _comInteropObject.GfaPpMacEvtSubDataChange += _comInteropObject_GfaPpMacEvtSubDataChange;

@@ -25,17 +25,17 @@ namespace WirelessUSB
         private int _wirelessUpdateTotalDeviceCount = 0;
         private int _wirelessUpdateCurrentDevice = 0;
         private ConnectionManager connectionManager;
-        private USBConnectedDevice portNumber;
+        private USBConnectedDevice comPort;
 
-        public USBConnection(ConnectionManager connectionManager, USBConnectedDevice portNumber)
+        public USBConnection(ConnectionManager connectionManager, USBConnectedDevice comPort)
         {
             this.connectionManager = connectionManager;
-            this.portNumber = portNumber;
+            this.comPort = comPort;
         }
 
-        private void _comInteropObject_GfaFwsEvtStatus1(uint DeviceNr, GfAngelFwsDeviceStatusType Status)
+        private void _comInteropObject_GfaFwsEvtStatusTrace(uint DeviceNr, GfAngelFwsDeviceStatusType Status)
         {
-            this.connectionManager.OnUpdatedTrace(new TraceInformation($"{DeviceNr} is {Status}", this.portNumber));
+            this.connectionManager.OnUpdatedTrace(new TraceInformation($"{DeviceNr} is {Status}", this.comPort));
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace WirelessUSB
         /// </summary>
         private void _comInteropObject_GfaTrace(string TraceStr)
         {
-            connectionManager.OnUpdatedTrace(new TraceInformation(TraceStr, portNumber));
+            connectionManager.OnUpdatedTrace(new TraceInformation(TraceStr, comPort));
 
             if (TraceStr.Contains("API_PP_MAC_GET_SUBSCRIPTION_DATA_CFM"))
             {
@@ -187,9 +187,9 @@ namespace WirelessUSB
 
                 _comInteropObject.GfaPpGeneralGetLinkdate(out linkDate);
                 Disconnect();
-                if (linkDate is byte[])
+                if (linkDate is byte[] linkDateBytes)
                 {
-                    return linkDate as byte[];
+                    return linkDateBytes;
                 }
                 else
                 {
@@ -219,17 +219,15 @@ namespace WirelessUSB
                     object id = null;
 
                     _comInteropObject.GfaPpMacGetId(out id);
-                    if (id is byte[])
+                    if (id is byte[] idBytes)
                     {
-                        var idBytes = id as byte[];
-
                         if (idBytes.Length == 5)
                         {
                             // Bytes 4 and 3 and the low nibble of byte 2 form a little-endian
                             // 20-bit value. For example, 01 02 3A 4B 5C gives 0x0A4B5C = 674652.
                             // Bytes 0 and 1 and the high nibble of byte 2 are dropped.
-                            var tracceRefirmatBytes = new List<byte> { idBytes[4], idBytes[3], (byte)(idBytes[2] & 0x0F), 0x00, 0x00, 0x00, 0x00, 0x00 };
-                            newId = BitConverter.ToInt64(tracceRefirmatBytes.ToArray(), 0);
+                            var littleEndianIdBytes = new List<byte> { idBytes[4], idBytes[3], (byte)(idBytes[2] & 0x0F), 0x00, 0x00, 0x00, 0x00, 0x00 };
+                            newId = BitConverter.ToInt64(littleEndianIdBytes.ToArray(), 0);
                         }
                         else
                         {
