@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using WirelessUSB.Enums;
@@ -43,33 +42,27 @@ namespace WirelessUSB
 
         public string GetBPVersion(USBConnectedDevice comPort)
         {
-            var output = SendCommand(CSRCommand.GetVersion, comPort);
-            return output;
+            return SendCommand(CSRCommand.GetVersion, comPort);
         }
 
         internal object GetBeltpackID(USBConnectedDevice comPort)
         {
-            var output = SendCommand(CSRCommand.GetRfID, comPort);
-            return output;
+            return SendCommand(CSRCommand.GetRfID, comPort);
         }
 
         public string GetCSRVersion(USBConnectedDevice comPort)
         {
-            var output = SendCommand(CSRCommand.GetCSR, comPort);
-            return output;
+            return SendCommand(CSRCommand.GetCSR, comPort);
         }
 
         public string UpdateCSRChip(USBConnectedDevice comPort)
         {
-            var output = SendCommand(CSRCommand.ChipFirmware, comPort);
-
-            return output;
+            return SendCommand(CSRCommand.ChipFirmware, comPort);
         }
 
         public string EnableCSRChip(USBConnectedDevice comPort)
         {
-            var output = SendCommand(CSRCommand.BTEnable, comPort);
-            return output;
+            return SendCommand(CSRCommand.BTEnable, comPort);
         }
 
         /// <summary>
@@ -332,7 +325,6 @@ namespace WirelessUSB
         /// </summary>
         private int ExtractProgressPercentage(string output)
         {
-            int progressPercentage = -1;
             var regex = @"EvtProgress.*?(\d+)%";
             var match = Regex.Match(output, regex);
             if (match.Success)
@@ -344,7 +336,7 @@ namespace WirelessUSB
                 return -1;
             }
 
-            return progressPercentage;
+            return -1;
         }
     }
 }
